@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Messaging;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -39,15 +40,31 @@ namespace Test {
             return condizione();
         }
 
+        // La riga che il Ricevitore deve stampare per la sequenza che il trasmettitore dice inviata
+        private static string SommaAttesa(string testo) {
+            string sequenza = Regex.Match(testo, @"Inviata la sequenza ([\d, ]+)\.").Groups[1].Value;
+            return $"La somma di {sequenza} e' pari a {sequenza.Split(", ").Sum(int.Parse)}" + Environment.NewLine;
+        }
+
         [Fact]
         public void RicevitoreStampaLaSommaDeiNumeriDelTrasmettitore() {
             int da = Testo(uscita).Length;
             Avvia(typeof(Trasmettitore.Trasmettitore));
 
-            Match inviati = Regex.Match(Testo(uscita).Substring(da), @"Inviata la sequenza (\d+), (\d+)\.");
-            Assert.True(inviati.Success);
-            int a = int.Parse(inviati.Groups[1].Value), b = int.Parse(inviati.Groups[2].Value);
-            string atteso = $"La somma di {a}, {b} e' pari a {a + b}" + Environment.NewLine;
+            string atteso = SommaAttesa(Testo(uscita).Substring(da));
+            Assert.True(Attendi(() => Testo(uscita).Substring(da).Contains(atteso)));
+        }
+
+        [Fact]
+        public void TrasmettitoreRecAckStampaLeDueConfermeDelSuoMessaggio() {
+            int da = Testo(uscita).Length;
+            Avvia(typeof(TrasmettitoreRecAck.TrasmettitoreRecAck));
+
+            string testo = Testo(uscita).Substring(da);
+            string id = Regex.Match(testo, @"Id messaggio: (\S+)").Groups[1].Value;
+            Assert.Contains("Messaggio recapitato con successo: " + id + Environment.NewLine, testo);
+            Assert.Contains("Messaggio elaborato dal destinatario: " + id + Environment.NewLine, testo);
+            string atteso = SommaAttesa(testo);
             Assert.True(Attendi(() => Testo(uscita).Substring(da).Contains(atteso)));
         }
 

@@ -60,6 +60,16 @@ namespace System.Messaging {
             string nome = Path.Combine(cartella, istante.ToString("D20") + "-" + messaggio.Id);
             file.Save(nome + ".tmp");
             File.Move(nome + ".tmp", nome + ".msg");
+            if ((messaggio.AcknowledgeType & AcknowledgeTypes.PositiveArrival) != 0)
+                Conferma(messaggio, Acknowledgment.ReachQueue);
+        }
+
+        // Invia la conferma alla coda di amministrazione del messaggio: se
+        // questa non esiste, la conferma va persa
+        private static void Conferma(Message messaggio, Acknowledgment conferma) {
+            MessageQueue coda = messaggio.AdministrationQueue;
+            if (coda != null && Directory.Exists(coda.cartella))
+                coda.Send(new Message() { MessageType = MessageType.Acknowledgment, Acknowledgment = conferma, CorrelationId = messaggio.Id });
         }
 
         public Message Receive() {
@@ -80,7 +90,10 @@ namespace System.Messaging {
                     }
                     XElement file = XElement.Load(nome + ".preso");
                     File.Delete(nome + ".preso");
-                    return Leggi(file);
+                    Message messaggio = Leggi(file);
+                    if ((messaggio.AcknowledgeType & AcknowledgeTypes.PositiveReceive) != 0)
+                        Conferma(messaggio, Acknowledgment.Receive);
+                    return messaggio;
                 }
                 if (DateTime.UtcNow >= fine)
                     throw new MessageQueueException("Tempo di attesa scaduto: nessun messaggio nella coda " + percorso);

@@ -16,6 +16,10 @@ namespace TrasmettitoreRecAck
             {
                 Console.WriteLine(String.Format("Trasmettitore avviato (coda {0})", nomeCoda));
 
+                // Se la coda degli ACK non esiste, la creo
+                if (!MessageQueue.Exists(nomeCodaAck))
+                    MessageQueue.Create(nomeCodaAck);
+
                 MessageQueue myQueue = new MessageQueue(nomeCoda);
 
                 Message messaggio = new Message();

@@ -22,7 +22,15 @@ namespace System.Messaging {
         public string Id { get; internal set; }
         public string CorrelationId { get; set; }
         public MessageType MessageType { get; internal set; }
-        public Acknowledgment Acknowledgment { get; internal set; }
+        private Acknowledgment conferma;
+        internal bool confermaLetta = true;
+
+        // Come in MSMQ, la conferma di un messaggio ricevuto si legge solo se la
+        // coda la chiede nel MessageReadPropertyFilter
+        public Acknowledgment Acknowledgment {
+            get { return confermaLetta ? conferma : throw new InvalidOperationException("Acknowledgment non letta: manca nel MessageReadPropertyFilter"); }
+            internal set { conferma = value; }
+        }
     }
 
     [Flags]

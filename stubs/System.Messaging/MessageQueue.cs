@@ -106,6 +106,7 @@ namespace System.Messaging {
             messaggio.Id = (string)file.Attribute("id");
             messaggio.MessageType = Enum.Parse<MessageType>((string)file.Attribute("tipo"));
             messaggio.Acknowledgment = Enum.Parse<Acknowledgment>((string)file.Attribute("conferma"));
+            messaggio.confermaLetta = MessageReadPropertyFilter.Acknowledgment;
             messaggio.CorrelationId = (string)file.Attribute("correlazione");
             messaggio.AcknowledgeType = Enum.Parse<AcknowledgeTypes>((string)file.Attribute("conferme"));
             string amministrazione = (string)file.Attribute("amministrazione");
@@ -119,6 +120,7 @@ namespace System.Messaging {
 
     public class MessagePropertyFilter {
         public bool CorrelationId { get; set; }
+        public bool Acknowledgment { get; set; }
     }
 
     public class MessageQueueException : Exception {

@@ -52,6 +52,7 @@ namespace TrasmettitoreRecAck
                 //Stampo gli ACK ricevuti
                 MessageQueue ackQueue = new MessageQueue(nomeCodaAck);
                 ackQueue.MessageReadPropertyFilter.CorrelationId = true;
+                ackQueue.MessageReadPropertyFilter.Acknowledgment = true;
 
                 try
                 {
